@@ -7,6 +7,7 @@
  * not _uit.
  */
 using System.Numerics;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace Zip;
@@ -52,11 +53,13 @@ sealed class AesSchrijver : Stream
     _uit = uit;
     _aes = System.Security.Cryptography.Aes.Create();
     _aes.Key = sleutel;
+    _aes.Mode = CipherMode.ECB;
+    _aes.Padding = PaddingMode.None;
     _hmac = IncrementalHash.CreateHMAC(HashAlgorithmName.SHA1, echtheid);
   }
   public override void Write(byte[] buffer, int offset, int count) =>
     Write(buffer.AsSpan(offset, count));
-  public override void Write(ReadOnlySpan<byte> data)
+  public void Write(ReadOnlySpan<byte> data)
   {
     // De stroom wordt per groep codeblokken tegelijk uitgerekend: per groep één
     // versleuteling, in plaats van per zestien bytes.
@@ -82,7 +85,7 @@ sealed class AesSchrijver : Stream
         byte[] werk = _tellers; byte[] sleutelstroom = _sleutelstroom;
         // Encrypting the counter blocks with ECB produces the CTR keystream, with one call for all
         // blocks.
-        _aes.EncryptEcb(werk.AsSpan(0, eg), sleutelstroom, PaddingMode.None);
+        using (var ecb = _aes.CreateEncryptor()) ecb.TransformBlock(werk, 0, eg, sleutelstroom, 0);
         Xor(data[i..(i + sl)], sleutelstroom.AsSpan(0, sl), _werk.AsSpan(i, sl));
         // Het laatste blok sleutelstroom bewaren we voor de volgende aanroep.
         sleutelstroom.AsSpan(eg - 16, 16).CopyTo(_stroom);
@@ -103,14 +106,17 @@ sealed class AesSchrijver : Stream
     // byte.
     int i = 0, bg = Vector<byte>.Count;
     for (; i + bg <= a.Length; i += bg)
-      (new Vector<byte>(a[i..]) ^ new Vector<byte>(b[i..])).CopyTo(uit[i..]);
+    {
+      var v = MemoryMarshal.Read<Vector<byte>>(a[i..]) ^ MemoryMarshal.Read<Vector<byte>>(b[i..]);
+      MemoryMarshal.Write(uit[i..], ref v);
+    }
     for (; i < a.Length; i++)
       uit[i] = (byte)(a[i] ^ b[i]);
   }
   /// <summary>
   /// Because the hash is reset, a second call would only cover later writes.
   /// </summary>
-  public byte[] Code() => _hmac.GetHashAndReset()[..10];
+  public byte[] Code() => _hmac.GetHashAndReset().AsSpan(0, 10).ToArray();
   protected override void Dispose(bool disposing)
   {
     if (disposing)

@@ -213,10 +213,10 @@ public sealed class Archief
         return inpak switch
         {
             "gz" => new GZipStream(s, CompressionMode.Decompress),
-            "bz2" => new BZip2Stream(s, SharpCompress.Compressors.CompressionMode.Decompress, true),
+            "bz2" => BZip2Stream.Create(s, SharpCompress.Compressors.CompressionMode.Decompress, true),
             "xz" => new XZStream(s),
             "zst" => new DecompressionStream(s, 0, true, false),
-            "lz" => new LZipStream(s, SharpCompress.Compressors.CompressionMode.Decompress),
+            "lz" => LZipStream.Create(s, SharpCompress.Compressors.CompressionMode.Decompress),
             _ => s,
         };
     }
@@ -262,8 +262,8 @@ public sealed class Archief
         // opened together so a multi-volume archive reads as one.
         var delen = ArchiveFactory.GetFileParts(new FileInfo(Bestand)).ToList();
         if (delen.Count <= 1)
-            return ArchiveFactory.Open(new FileInfo(Bestand), Opties());
-        return ArchiveFactory.Open(delen, Opties());
+            return ArchiveFactory.OpenArchive(new FileInfo(Bestand), Opties());
+        return ArchiveFactory.OpenArchive(delen, Opties());
     }
 
     private void LeesAlsArchief()
@@ -421,8 +421,8 @@ public sealed class Archief
     }
 
     public Uitkomst Uitpakken(string doel, IReadOnlyCollection<string> keuze, string weglaten,
-                              Func<string, Keuze> bestaatAl, IProgress<Voortgang> voortgang,
-                              CancellationToken ct)
+                              Func<string, Keuze> bestaatAl, IProgress<Voortgang> voortgang = null,
+                              CancellationToken ct = default)
     {
         // Made absolute first because VeiligPad compares full paths against it.
         doel = Path.GetFullPath(doel);

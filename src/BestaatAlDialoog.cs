@@ -25,8 +25,8 @@ internal sealed class BestaatAlDialoog : Dialoog
         var ja = Knop("Vervangen", DialogResult.Yes, accent: true);
         AcceptButton = ja;
         CancelButton = stop;
-        ja.Click += (_, _) => _keuze = _alles.Checked ? Keuze.VervangAlles : Keuze.Vervang;
-        skip.Click += (_, _) => _keuze = _alles.Checked ? Keuze.SkipAlles : Keuze.Skip;
+        ja.Click += (_, _) => _keuze = _alles.Checked ? Keuze.AllesOverschrijven : Keuze.Overschrijven;
+        skip.Click += (_, _) => _keuze = _alles.Checked ? Keuze.AllesOverslaan : Keuze.Overslaan;
     }
 
     public static Keuze Vraag(IWin32Window? eigenaar, string naam, string waar)

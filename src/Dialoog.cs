@@ -10,6 +10,9 @@ namespace Zip;
 /// <summary>Het gemeenschappelijke frame van een dialoog: titel, icoon en rechtsonder de knoppen. Verdere inhoud komt in het Inhoud-paneel.</summary>
 internal class Dialoog : Form
 {
+    // Mono kent DeviceDpi en LogicalToDeviceUnits niet.
+    protected new int DeviceDpi => Omgeving.Dpi;
+    protected new int LogicalToDeviceUnits(int waarde) => waarde * DeviceDpi / 96;
     protected readonly FlowLayoutPanel Inhoud;
     protected readonly FlowLayoutPanel Knoppen;
 

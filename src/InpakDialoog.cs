@@ -71,7 +71,7 @@ internal sealed class InpakDialoog : Dialoog
         tabel.Controls.Add(L("Inpakken"), 0, 2);
         tabel.Controls.Add(_niveau, 1, 2);
         // Wachtwoord twee keer, want in puntjes is niet te zien wat er getikt is. Tonen is een vinkje.
-        _ww = new TextBox { UseSystemPasswordChar = true, Width = LogicalToDeviceUnits(320), PlaceholderText = "Leeg laten voor een zip zonder wachtwoord" };
+        _ww = new TextBox { UseSystemPasswordChar = true, Width = LogicalToDeviceUnits(320) };
         _ww2 = new TextBox { UseSystemPasswordChar = true, Width = LogicalToDeviceUnits(320), Enabled = false };
         _toon = new CheckBox { Text = "Wachtwoord tonen", AutoSize = true, Margin = new Padding(0, 2, 0, 4) };
         _versleuteling = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = LogicalToDeviceUnits(320), Enabled = false };

@@ -15,6 +15,9 @@ namespace Zip;
 /// <summary>Het venster. Het venster tekent niets uit archieven; dat werk zit in Archief.</summary>
 internal sealed class MainForm : Form
 {
+	// Mono kent DeviceDpi en LogicalToDeviceUnits niet.
+	new int DeviceDpi => Omgeving.Dpi;
+	new int LogicalToDeviceUnits(int waarde) => waarde * DeviceDpi / 96;
 	private readonly ToolStrip _kop;
 	private readonly ToolStripButton _terug;
 	private readonly ToolStripSplitButton _uitpakken;
@@ -665,7 +668,7 @@ internal sealed class MainForm : Form
 				doel = uit is { Gestopt: false } ? basis : null;
 				break;
 			default:
-				using (var kies = new FolderBrowserDialog { Description = "Waar moet het heen?", UseDescriptionForTitle = true, InitialDirectory = basis })
+				using (var kies = new FolderBrowserDialog { Description = "Waar moet het heen?", SelectedPath = basis })
 				{
 					if (kies.ShowDialog(this) != DialogResult.OK) return;
 					var pak = Werk.Uitpakken(this, ref a, kies.SelectedPath, keuze, binnen);

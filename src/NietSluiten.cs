@@ -22,5 +22,5 @@ internal sealed class NietSluiten(Stream binnen) : Stream
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
     public override void SetLength(long value) => throw new NotSupportedException();
     public override void Write(byte[] buffer, int offset, int count) => binnen.Write(buffer, offset, count);
-    public override void Write(ReadOnlySpan<byte> buffer) => binnen.Write(buffer);
+    public void Write(ReadOnlySpan<byte> buffer) => binnen.Write(buffer);
 }

@@ -26,7 +26,7 @@ static class Program
         if (args.Length >= 3 && args[0] == "--proef")
             return Proef.Run(args[1], args[2]);
         if (args.Length >= 3 && args[0] == "--zipmaken")
-            return ZipMaken(args[1..]);
+            return ZipMaken(args.Skip(1).ToArray());
         if (args.Length == 2 && args[0] == "--handtekening")
         {
             // Probleem returns null when there is no problem. That gives exit code 0 with a fixed
@@ -55,7 +55,7 @@ static class Program
 
         // The setup check comes after settings and theme are loaded, so the setup window is themed
         // too.
-        if (Setup.IsSetup(args))
+        if (args.FirstOrDefault() != "--verwijderen" && Setup.IsSetup(args))
             return Setup.Start(args);
 
         // The first argument is the mode only if it starts with "--". Later "--" switches are
@@ -199,6 +199,23 @@ static class Program
         return 0;
     }
 
+    /// <summary>Mono tekent met DrawToBitmap alleen het besturingselement zelf, en dat binnen Bounds: elk kind apart, op zijn plaats.</summary>
+    static void Teken(Control c, Graphics g, Point plek)
+    {
+        using (var b = new Bitmap(Math.Max(1, c.Width), Math.Max(1, c.Height)))
+        {
+            var plaats = c.Location;
+            c.Location = Point.Empty;
+            c.DrawToBitmap(b, new Rectangle(Point.Empty, c.Size));
+            c.Location = plaats;
+            g.DrawImage(b, plek);
+        }
+        // Mono houdt de onderdelen van bijvoorbeeld een lijst (kop, regels) als verborgen kinderen bij.
+        var kinderen = c.Controls.GetType().GetMethod("GetAllControls", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.Invoke(c.Controls, null) as Control[];
+        foreach (var k in (kinderen ?? c.Controls.Cast<Control>()).Where(k => k.Visible).Reverse())
+            Teken(k, g, plek + (Size)k.Location);
+    }
+
     /// <summary>Toont het venster buiten beeld, bewaart het na het tonen als png en sluit het daarna.</summary>
     public static void BuitenBeeld(Form f, string png)
     {
@@ -212,7 +229,7 @@ static class Program
             // The window gets 600 ms after Shown before the capture.
             await Task.Delay(600);
             using var plaatje = new Bitmap(f.Width, f.Height);
-            f.DrawToBitmap(plaatje, new Rectangle(Point.Empty, f.Size));
+            using (var g = Graphics.FromImage(plaatje)) Teken(f, g, Point.Empty);
             plaatje.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             // The main window also writes its status text next to the image, as png + ".txt".
             if (f is MainForm van)

@@ -114,7 +114,7 @@ internal sealed class RarLezer : IDisposable
     }
 
     /// <summary>Gooit <see cref="NietOndersteundException"/> als UnRAR64.dll ontbreekt.</summary>
-    public static RarLezer Open(string bestand, string? wachtwoord, bool uitpakken)
+    public static RarLezer Open(string bestand, string? wachtwoord, bool uitpakken = false)
     {
         try { return new RarLezer(bestand, wachtwoord, uitpakken ? OmExtract : OmList); }
         catch (DllNotFoundException)

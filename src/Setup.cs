@@ -86,6 +86,9 @@ static class Setup
 /// </summary>
 sealed class SetupForm : Form
 {
+    // Mono kent DeviceDpi en LogicalToDeviceUnits niet.
+    new int DeviceDpi => Omgeving.Dpi;
+    new int LogicalToDeviceUnits(int waarde) => waarde * DeviceDpi / 96;
     /// <summary>
     /// Stays 1 if the window is closed without an install. Cancel sets 3, and otherwise it holds
     /// the last Run result.

@@ -28,5 +28,5 @@ internal sealed class TelSchrijver : Stream
     /// <summary>
     /// The callback runs only after the inner write returns, so a write that throws is not counted.
     /// </summary>
-    public override void Write(ReadOnlySpan<byte> buffer) { _binnen.Write(buffer); _geschreven(buffer.Length); }
+    public void Write(ReadOnlySpan<byte> buffer) { _binnen.Write(buffer); _geschreven(buffer.Length); }
 }

@@ -11,6 +11,9 @@ namespace Zip;
 /// <summary>Voortgangsvenster dat het werk in een achtergrondthread draait. Stoppen vraagt het werk om te stoppen; sluiten met het kruisje doet hetzelfde.</summary>
 internal sealed class VoortgangForm : Form
 {
+    // Mono kent DeviceDpi en LogicalToDeviceUnits niet.
+    new int DeviceDpi => Omgeving.Dpi;
+    new int LogicalToDeviceUnits(int waarde) => waarde * DeviceDpi / 96;
     private readonly Label _bestand, _tal;
     private readonly ProgressBar _balk;
     private readonly Button _stop;
@@ -94,7 +97,7 @@ internal sealed class VoortgangForm : Form
     }
 
     /// <summary>Stelt vanuit de achtergrondthread een vraag boven dit venster, dat daarvoor meteen zichtbaar wordt.</summary>
-    public T Vraag<T>(Func<IWin32Window?, T> vraag) => Invoke(() => { _toon.Stop(); Opacity = 1; return vraag(this); });
+    public T Vraag<T>(Func<IWin32Window?, T> vraag) => (T)Invoke(new Func<T>(() => { _toon.Stop(); Opacity = 1; return vraag(this); }));
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         // A user close while the job is running is refused and turned into a cancellation request,

@@ -16,11 +16,11 @@ static class ZipAes
   public static Set Sleutels(string wachtwoord, byte[] salt, int sleutelLengte)
   {
     // PBKDF2 met SHA-1 en duizend herhalingen, zoals WinZip-AES voorschrijft.
-    byte[] alles = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(wachtwoord), salt, 1000, HashAlgorithmName.SHA1, sleutelLengte * 2 + 2);
-    byte[] sleutel = alles[..sleutelLengte];
-    byte[] echtheid = alles[sleutelLengte..(sleutelLengte * 2)];
+    byte[] alles = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(wachtwoord), salt, 1000, HashAlgorithmName.SHA1).GetBytes(sleutelLengte * 2 + 2);
+    byte[] sleutel = alles.AsSpan(0, sleutelLengte).ToArray();
+    byte[] echtheid = alles.AsSpan(sleutelLengte, sleutelLengte).ToArray();
     // For a 32-byte key the 66 bytes split as 0–31, 32–63 and 64–65.
-    byte[] controle = alles[(sleutelLengte * 2)..];
+    byte[] controle = alles.AsSpan(sleutelLengte * 2).ToArray();
     return new(sleutel, echtheid, controle);
   }
 

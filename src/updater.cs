@@ -111,8 +111,8 @@ public static class Updater
             // Content-Length is preferred, with the size from the feed as a fallback; if both are
             // 0, no progress is reported.
             long totaal = r.Content.Headers.ContentLength ?? rel.Size;
-            await using var src = await r.Content.ReadAsStreamAsync(ct);
-            await using var dst = File.Create(pad);
+            using var src = await r.Content.ReadAsStreamAsync(ct);
+            using var dst = File.Create(pad);
             byte[] buf = new byte[65536];
             long klaar = 0;
             for (int n; (n = await src.ReadAsync(buf, ct)) > 0;)
