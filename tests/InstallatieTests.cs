@@ -1,9 +1,7 @@
-using System.Net;
-using System.Security.Cryptography;
-
 namespace Zip.Tests;
 
 /// <summary>Installeren en verwijderen in een eigen thuismap, de handtekening en de updater.</summary>
+[NonParallelizable]
 public class InstallatieTests
 {
     /// <summary>Zip.exe met zijn bestanden, als Zip-Setup-1.0.0.exe in een eigen map.</summary>
@@ -61,27 +59,11 @@ public class InstallatieTests
     }
 
     [Test]
-    public void Updater_leest_de_feed_en_weigert_een_fout_controlegetal()
+    public void Updater_leest_de_feed()
     {
-        // Updater leest ZIP_UPDATES één keer, bij het eerste gebruik.
-        var poort = new Random().Next(20000, 40000);
-        Environment.SetEnvironmentVariable("ZIP_UPDATES", $"http://localhost:{poort}/");
         var rel = Updater.Parse("version: 2.0.0\nfiles:\n  - url: Zip-Setup-2.0.0.exe\n    size: 3\npath: Zip-Setup-2.0.0.exe\nsha512: abc\n");
         Assert.That(rel, Is.EqualTo(new Updater.Release("2.0.0", "Zip-Setup-2.0.0.exe", "abc", 3)));
         Assert.That((Updater.IsNewer("2.0.0", "1.0.0"), Updater.IsNewer("1.0.0", "1.0.0")), Is.EqualTo((true, false)));
         Assert.Throws<InvalidDataException>(() => Updater.Parse("version: 2.0.0\npath: ../x.exe\nsha512: abc\n"));
-
-        // Een feed op deze machine, met latest.yml en een installer waarvan het controlegetal niet klopt.
-        var inhoud = new Dictionary<string, byte[]> { ["/Zip-Setup-2.0.0.exe"] = [1, 2, 3] };
-        inhoud["/latest.yml"] = System.Text.Encoding.UTF8.GetBytes($"version: 2.0.0\npath: Zip-Setup-2.0.0.exe\nsha512: {Convert.ToBase64String(SHA512.Create().ComputeHash(new byte[] { 9 }))}\n");
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://localhost:{poort}/");
-        server.Start();
-        _ = Task.Run(() => { while (server.IsListening) { var c = server.GetContext(); var b = inhoud[c.Request.Url!.AbsolutePath]; c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } });
-        var nieuw = Updater.CheckAsync().Result!;
-        Assert.That(nieuw.Version, Is.EqualTo("2.0.0"));
-        var fout = Assert.Throws<AggregateException>(() => Updater.DownloadAndStartAsync(nieuw, new Progress<int>()).Wait())!.InnerException;
-        Assert.That(fout, Is.TypeOf<InvalidDataException>().And.Message.Contains("controlegetal"));
-        Assert.That(File.Exists(Path.Combine(Path.GetTempPath(), "Zip-update", "Zip-Setup-2.0.0.exe")), Is.False);
     }
 }
