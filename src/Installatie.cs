@@ -105,7 +105,9 @@ static class Installatie
 
     static bool Draait(Process p)
     {
-        try { return string.Equals(p.MainModule?.FileName, Exe, StringComparison.OrdinalIgnoreCase); }
+        // Onder Mono is de hoofdmodule mono zelf; Zip.exe staat dan in de opdrachtregel.
+        var opdracht = $"/proc/{p.Id}/cmdline";
+        try { return string.Equals(p.MainModule?.FileName, Exe, StringComparison.OrdinalIgnoreCase) || File.Exists(opdracht) && File.ReadAllText(opdracht).Split('\0').Contains(Exe); }
         catch { return false; }
     }
 

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+
 namespace Zip.Tests;
 
 /// <summary>Installeren en verwijderen in een eigen thuismap, de handtekening en de updater.</summary>
@@ -25,6 +28,16 @@ public class InstallatieTests
         var register = Path.Combine(thuis, ".mono", "registry", "CurrentUser", "software");
         Assert.That(File.ReadAllText(Path.Combine(register, "classes", "*", "shell", "zip", "shell", "1hier", "command", "values.xml")), Does.Contain("--hier"));
         Assert.That(File.ReadAllText(Path.Combine(register, "microsoft", "windows", "currentversion", "uninstall", "zip", "values.xml")), Does.Contain("1.0.0"));
+
+        // Een draaiende geïnstalleerde Zip wordt eerst gesloten.
+        var info = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false };
+        info.EnvironmentVariables["HOME"] = thuis;
+        using (var zip = Process.Start(info)!)
+        {
+            Thread.Sleep(3000);
+            Assert.That(Hulp.Draai("mono", [Setup(), "/S"], ("HOME", thuis)).Code, Is.Zero);
+            Assert.That(zip.WaitForExit(1000));
+        }
 
         Assert.That(Hulp.Draai("mono", [exe, "--verwijderen", "/S"], ("HOME", thuis)).Code, Is.Zero);
         Assert.That(File.Exists(exe), Is.False);
@@ -59,11 +72,36 @@ public class InstallatieTests
     }
 
     [Test]
-    public void Updater_leest_de_feed()
+    public void Updater_leest_de_feed_en_weigert_een_fout_controlegetal()
     {
+        // Updater leest ZIP_UPDATES één keer, bij het eerste gebruik.
+        var poort = new Random().Next(20000, 40000);
+        Environment.SetEnvironmentVariable("ZIP_UPDATES", $"http://localhost:{poort}/");
         var rel = Updater.Parse("version: 2.0.0\nfiles:\n  - url: Zip-Setup-2.0.0.exe\n    size: 3\npath: Zip-Setup-2.0.0.exe\nsha512: abc\n");
         Assert.That(rel, Is.EqualTo(new Updater.Release("2.0.0", "Zip-Setup-2.0.0.exe", "abc", 3)));
         Assert.That((Updater.IsNewer("2.0.0", "1.0.0"), Updater.IsNewer("1.0.0", "1.0.0")), Is.EqualTo((true, false)));
         Assert.Throws<InvalidDataException>(() => Updater.Parse("version: 2.0.0\npath: ../x.exe\nsha512: abc\n"));
+
+        // Een feed op deze machine (python3 -m http.server): eerst een installer waarvan het controlegetal niet klopt,
+        // dan een die klopt maar niet ondertekend is.
+        var feed = Hulp.NieuweMap();
+        File.WriteAllBytes(Path.Combine(feed, "Zip-Setup-2.0.0.exe"), [1, 2, 3]);
+        string Feed(byte[] inhoud) => $"version: 2.0.0\npath: Zip-Setup-2.0.0.exe\nsha512: {Convert.ToBase64String(SHA512.Create().ComputeHash(inhoud))}\n";
+        File.WriteAllText(Path.Combine(feed, "latest.yml"), Feed([9]));
+        using var server = Process.Start(new ProcessStartInfo("python3", $"-m http.server {poort} --directory {feed}") { UseShellExecute = false, RedirectStandardError = true })!;
+        try
+        {
+            Updater.Release? nieuw = null;
+            for (int i = 0; nieuw == null; i++)
+                try { nieuw = Task.Run(() => Updater.CheckAsync()).Result; }
+                catch (AggregateException) when (i < 50) { Thread.Sleep(100); }
+            Assert.That(nieuw.Version, Is.EqualTo("2.0.0"));
+            string Fout() => Assert.Throws<AggregateException>(() => Task.Run(() => Updater.DownloadAndStartAsync(nieuw, new Progress<int>())).Wait())!.InnerException!.Message;
+            Assert.That(Fout(), Does.Contain("controlegetal"));
+            Assert.That(File.Exists(Path.Combine(Path.GetTempPath(), "Zip-update", "Zip-Setup-2.0.0.exe")), Is.False);
+            nieuw = Updater.Parse(Feed([1, 2, 3]));
+            Assert.That(Fout(), Is.EqualTo("Het bestand is niet ondertekend. Niets geïnstalleerd."));
+        }
+        finally { server.Kill(); }
     }
 }
