@@ -65,9 +65,9 @@ public static class Inpakken
                 zip.Sluit();
                 return klaar;
             }
-            using var gz = new GZipStream(uit, niveau == Niveau.Snel ? CompressionLevel.Fastest : CompressionLevel.Optimal, leaveOpen: true);
+            using var gz = new GZipStream(uit, Stand(niveau), leaveOpen: true);
             using var tar = new TarWriter(gz, new TarWriterOptions(CompressionType.None, true) { LeaveStreamOpen = true });
-            long gedaan = 0, totaal = delen.Where(d => !d.IsMap).Sum(d => Lengte(d.Bron));
+            long gedaan = 0, totaal = Totaal(delen);
             var n = 0;
             foreach (var d in delen)
             {
@@ -150,7 +150,11 @@ public static class Inpakken
     /// <summary>De naam van een regel zoals Archief hem toont: met "/" en zonder "/" aan het eind.</summary>
     private static string Naam(ZipRegel r) => r.Tekst.Replace('\\', '/').TrimEnd('/');
 
-    private static long Lengte(string pad) { try { return new FileInfo(pad).Length; } catch { return 0; } }
+    /// <summary>De bytes van alle bestanden samen, voor de voortgang; een onleesbaar bestand telt als 0.</summary>
+    private static long Totaal(List<Onderdeel> delen) =>
+        delen.Where(d => !d.IsMap).Sum(d => { try { return new FileInfo(d.Bron).Length; } catch { return 0L; } });
+
+    private static CompressionLevel Stand(Niveau niveau) => niveau == Niveau.Snel ? CompressionLevel.Fastest : CompressionLevel.Optimal;
 
     /// <summary>Alle bestanden en mappen, mappen eerst en recursief; namen vanaf de map boven elk pad, onder map.</summary>
     private static List<Onderdeel> Verzamel(IEnumerable<string> paden, string map)
@@ -173,9 +177,8 @@ public static class Inpakken
     private static int SchrijfZip(ZipSchrijver zip, List<Onderdeel> delen, Niveau niveau,
         IProgress<Voortgang>? voortgang, CancellationToken ct, List<string> fouten)
     {
-        long gedaan = 0, totaal = delen.Where(d => !d.IsMap).Sum(d => Lengte(d.Bron));
+        long gedaan = 0, totaal = Totaal(delen);
         var n = 0;
-        var stand = niveau == Niveau.Snel ? CompressionLevel.Fastest : CompressionLevel.Optimal;
         foreach (var d in delen)
         {
             ct.ThrowIfCancellationRequested();
@@ -183,7 +186,7 @@ public static class Inpakken
             try
             {
                 using var bron = File.OpenRead(d.Bron);
-                zip.Bestand(d.Naam, File.GetLastWriteTime(d.Bron), bron, niveau != Niveau.Opslaan, stand, gelezen =>
+                zip.Bestand(d.Naam, File.GetLastWriteTime(d.Bron), bron, niveau != Niveau.Opslaan, Stand(niveau), gelezen =>
                 {
                     gedaan += gelezen;
                     voortgang?.Report(new Voortgang(d.Naam, gedaan, totaal, n));
