@@ -1,8 +1,10 @@
 /*
  * Checks the Authenticode signature of a file (the installer that the updater downloads, or any
- * file given to --handtekening): it must be signed, by Voorbeeld Software, with a certificate that
- * chains to a trusted root.
+ * file given to --handtekening): it must be signed, with a signature that covers the file as it is,
+ * by Voorbeeld Software, with a certificate that chains to a trusted root.
  */
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Zip;
@@ -17,6 +19,8 @@ static class Handtekening
         X509Certificate2 certificaat;
         try { certificaat = new X509Certificate2(X509Certificate.CreateFromSignedFile(pad)); }
         catch { return "Het bestand is niet ondertekend."; }
+        if (!Klopt())
+            return "De handtekening klopt niet met de inhoud van het bestand.";
         var naam = certificaat.GetNameInfo(X509NameType.SimpleName, false);
         if (naam != Uitgever)
             return $"Het bestand is ondertekend door {naam}, niet door {Uitgever}.";
@@ -26,5 +30,30 @@ static class Handtekening
             return "De handtekening van " + Uitgever + " is niet te vertrouwen: "
                 + string.Join(" ", keten.ChainStatus.Select(s => s.StatusInformation.Trim())) + ".";
         return null;
+
+        // The PKCS #7 blob in the PE certificate table must be sound, and the digest at the end of
+        // its signed content must be the file's Authenticode hash: the file without the optional
+        // header's CheckSum, the certificate-table entry and the certificate table itself.
+        bool Klopt()
+        {
+            try
+            {
+                var bytes = File.ReadAllBytes(pad);
+                int optioneel = BitConverter.ToInt32(bytes, 0x3C) + 24, som = optioneel + 64;
+                int ingang = optioneel + (BitConverter.ToUInt16(bytes, optioneel) == 0x20B ? 144 : 128);
+                int tabel = BitConverter.ToInt32(bytes, ingang), lengte = BitConverter.ToInt32(bytes, ingang + 4);
+                var cms = new SignedCms();
+                cms.Decode(bytes.AsSpan(tabel + 8, BitConverter.ToInt32(bytes, tabel) - 8).ToArray());
+                cms.CheckSignature(true);
+                using var hash = HashAlgorithm.Create(cms.SignerInfos[0].DigestAlgorithm.FriendlyName)!;
+                hash.TransformBlock(bytes, 0, som, null, 0);
+                hash.TransformBlock(bytes, som + 4, ingang - som - 4, null, 0);
+                hash.TransformBlock(bytes, ingang + 8, tabel - ingang - 8, null, 0);
+                hash.TransformFinalBlock(bytes, tabel + lengte, bytes.Length - tabel - lengte);
+                var inhoud = cms.ContentInfo.Content;
+                return inhoud.AsSpan(inhoud.Length - hash.Hash!.Length).SequenceEqual(hash.Hash);
+            }
+            catch { return false; }
+        }
     }
 }

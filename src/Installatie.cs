@@ -40,7 +40,9 @@ static class Installatie
         if (!string.Equals(Path.GetFullPath(exe), Exe, StringComparison.OrdinalIgnoreCase))
         {
             File.Copy(exe, Exe, true);
-            if (File.Exists(exe + ".config")) File.Copy(exe + ".config", Exe + ".config", true);
+            // Without <setup>.exe.config, the Zip.exe.config that the build leaves beside it.
+            var config = File.Exists(exe + ".config") ? exe + ".config" : Path.Combine(bron, "Zip.exe.config");
+            if (File.Exists(config)) File.Copy(config, Exe + ".config", true);
             foreach (var f in Directory.EnumerateFiles(bron).Where(f => f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".so", StringComparison.Ordinal)))
                 File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)), true);
         }

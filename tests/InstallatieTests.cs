@@ -7,12 +7,12 @@ namespace Zip.Tests;
 [NonParallelizable]
 public class InstallatieTests
 {
-    /// <summary>Zip.exe met zijn bestanden, als Zip-Setup-1.0.0.exe in een eigen map.</summary>
+    /// <summary>bin/ in een eigen map, met alleen Zip.exe hernoemd tot Zip-Setup-1.0.0.exe, zoals de README zegt.</summary>
     static string Setup()
     {
         var map = Hulp.NieuweMap();
         foreach (var f in Directory.GetFiles(Path.Combine(Hulp.Project, "bin")))
-            File.Copy(f, Path.Combine(map, Path.GetFileName(f).Replace("Zip.exe", "Zip-Setup-1.0.0.exe")));
+            File.Copy(f, Path.Combine(map, Path.GetFileName(f) == "Zip.exe" ? "Zip-Setup-1.0.0.exe" : Path.GetFileName(f)));
         return Path.Combine(map, "Zip-Setup-1.0.0.exe");
     }
 
@@ -24,7 +24,7 @@ public class InstallatieTests
         Assert.That(Hulp.Draai("mono", [Setup(), "/S", "/log=" + log], ("HOME", thuis)).Code, Is.Zero);
         Assert.That(File.ReadAllText(log), Does.StartWith("0 Zip 1.0.0 is geïnstalleerd"));
         var exe = Path.Combine(thuis, ".local", "share", "Programs", "Zip", "Zip.exe");
-        Assert.That(File.Exists(exe));
+        Assert.That(new[] { "Zip.exe", "Zip.exe.config", "libwindows.so" }.All(f => File.Exists(Path.Combine(thuis, ".local", "share", "Programs", "Zip", f))));
         var register = Path.Combine(thuis, ".mono", "registry", "CurrentUser", "software");
         Assert.That(File.ReadAllText(Path.Combine(register, "classes", "*", "shell", "zip", "shell", "1hier", "command", "values.xml")), Does.Contain("--hier"));
         Assert.That(File.ReadAllText(Path.Combine(register, "microsoft", "windows", "currentversion", "uninstall", "zip", "values.xml")), Does.Contain("1.0.0"));
@@ -67,7 +67,13 @@ public class InstallatieTests
     {
         var thuis = Hulp.NieuweMap();
         Assert.That(Hulp.Draai("mono", [Hulp.ZipExe, "--handtekening", Hulp.ZipExe], ("HOME", thuis)), Is.EqualTo((1, "Het bestand is niet ondertekend.\n")));
-        Assert.That(Hulp.Draai("mono", [Hulp.ZipExe, "--handtekening", Ondertekend(thuis, "Voorbeeld Software")], ("HOME", thuis)), Is.EqualTo((0, "Ondertekend door Voorbeeld Software\n")));
+        var goed = Ondertekend(thuis, "Voorbeeld Software");
+        Assert.That(Hulp.Draai("mono", [Hulp.ZipExe, "--handtekening", goed], ("HOME", thuis)), Is.EqualTo((0, "Ondertekend door Voorbeeld Software\n")));
+        // Eén byte veranderd na het ondertekenen.
+        var bytes = File.ReadAllBytes(goed);
+        bytes[5000] ^= 1;
+        File.WriteAllBytes(goed, bytes);
+        Assert.That(Hulp.Draai("mono", [Hulp.ZipExe, "--handtekening", goed], ("HOME", thuis)), Is.EqualTo((1, "De handtekening klopt niet met de inhoud van het bestand.\n")));
         Assert.That(Hulp.Draai("mono", [Hulp.ZipExe, "--handtekening", Ondertekend(thuis, "Iemand Anders")], ("HOME", thuis)).Code, Is.EqualTo(1));
     }
 
