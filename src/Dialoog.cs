@@ -28,7 +28,7 @@ internal class Dialoog : Form
         Padding = new Padding(16, 14, 16, 12);
         Icon = Program.Pictogram;
         Inhoud = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
-        Knoppen = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(0, 14, 0, 0) };
+        Knoppen = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, AutoSize = true, WrapContents = false, Padding = new Padding(0, 14, 0, 0) };
         Controls.Add(Inhoud);
         // Knoppen is added last, so docking lays it out first along the bottom and leaves Inhoud
         // to fill the space above it.
@@ -56,6 +56,14 @@ internal class Dialoog : Form
 
     /// <summary>
     /// The theme is applied before base.OnLoad, so it is already in place when Load handlers run.
+    /// The buttons stay on one row; where that row is wider than Inhoud, Inhoud is widened to it
+    /// (only then, as Mono wraps the texts at Inhoud's minimum width), so each button shows whole.
     /// </summary>
-    protected override void OnLoad(EventArgs e) { Theme.ApplyWindow(this); base.OnLoad(e); }
+    protected override void OnLoad(EventArgs e)
+    {
+        Theme.ApplyWindow(this);
+        if (Knoppen.PreferredSize.Width > Inhoud.PreferredSize.Width)
+            Inhoud.MinimumSize = new System.Drawing.Size(Knoppen.PreferredSize.Width, 0);
+        base.OnLoad(e);
+    }
 }
