@@ -1,6 +1,7 @@
 #!/bin/sh
 # Maakt de voorbeeldmap voor `Zip.exe --proef map log.txt`: map/bron/"Vakantie é" en
-# map/archieven, met Debians eigen gereedschap (zip, 7z, tar, bsdtar, gzip, python3).
+# map/archieven, met Debians eigen gereedschap (7z, tar, bsdtar, gzip, python3). De gewone zip komt
+# uit 7z, dat de UTF-8-vlag zet; Info-ZIP's zip zet die niet, en dan zijn de namen codepagina 437.
 # RAR-voorbeelden kunnen hier niet gemaakt worden; zie de README.
 set -e
 map=${1:-proefmap}
@@ -13,7 +14,7 @@ seq 1 30000 > "$b/sub/getallen.txt"
 head -c 100000 /dev/urandom > "$b/willekeurig.bin"
 a=$(cd "$map/archieven" && pwd)
 cd "$map/bron"
-zip -qr "$a/zip.zip" "Vakantie é"
+7z a -bd -y -tzip "$a/zip.zip" "Vakantie é" > /dev/null
 7z a -bd -y "$a/7z.7z" "Vakantie é" > /dev/null
 tar -cf "$a/tar.tar" "Vakantie é"
 tar -czf "$a/tar.tar.gz" "Vakantie é"

@@ -250,10 +250,11 @@ public sealed class Archief
     }
 
     /// <summary>
-    /// LookForHeader lets SharpCompress search past leading data for the archive header.
+    /// LookForHeader lets SharpCompress search past leading data for the archive header. Names
+    /// without the UTF-8 flag are code page 437, as ZipInhoud reads them.
     /// </summary>
     private ReaderOptions Opties() =>
-        new ReaderOptions { Password = Wachtwoord, LookForHeader = true };
+        new ReaderOptions { Password = Wachtwoord, LookForHeader = true, ArchiveEncoding = new ArchiveEncoding { Default = Encoding.GetEncoding(437) } };
 
     /// <summary>Opent het archief met SharpCompress, bij meerdere delen alle delen samen.</summary>
     private IArchive OpenSharp()

@@ -26,6 +26,21 @@ public class ArchiefTests
     }
 
     [Test]
+    public void Namen_in_codepagina_437_komen_overeen_met_wat_Verwijderen_ziet()
+    {
+        // Zo schrijft Windows' eigen zip-schrijver zulke namen: in codepagina 437, zonder UTF-8-vlag.
+        var zip = Path.Combine(Hulp.NieuweMap(), "cp437.zip");
+        var (code, uit) = Hulp.Draai("python3", ["-c", "import sys, zipfile\n"
+            + "class I(zipfile.ZipInfo):\n    def _encodeFilenameFlags(self): return self.filename.encode('cp437'), self.flag_bits\n"
+            + "with zipfile.ZipFile(sys.argv[1], 'w') as z:\n    for n in ['Reis é/a.txt', 'Reis é/c é.txt']: z.writestr(I(n), n)", zip]);
+        Assert.That(code, Is.Zero, uit);
+        var c = Archief.Open(zip).Items.Single(i => i.Naam == "c é.txt");
+        Assert.That(c.Pad, Is.EqualTo("Reis é/c é.txt"));
+        Assert.That(Inpakken.Verwijderen(zip, [c.Pad]), Is.EqualTo(1));
+        Assert.That(Archief.Open(zip).Items.Where(i => !i.IsMap).Select(i => i.Pad), Is.EqualTo(new[] { "Reis é/a.txt" }));
+    }
+
+    [Test]
     public void Een_los_gz_bestand_wordt_het_bestand_zelf()
     {
         var doel = Hulp.NieuweMap();
