@@ -62,8 +62,9 @@ internal class Dialoog : Form
     protected override void OnLoad(EventArgs e)
     {
         Theme.ApplyWindow(this);
-        if (Knoppen.PreferredSize.Width > Inhoud.PreferredSize.Width)
-            Inhoud.MinimumSize = new System.Drawing.Size(Knoppen.PreferredSize.Width, 0);
+        var rij = Knoppen.PreferredSize.Width;
+        if (rij > Inhoud.PreferredSize.Width)
+            Inhoud.MinimumSize = new System.Drawing.Size(rij, 0);
         base.OnLoad(e);
     }
 }

@@ -24,7 +24,7 @@ public class InstallatieTests
         Assert.That(Hulp.Draai("mono", [Setup(), "/S", "/log=" + log], ("HOME", thuis)).Code, Is.Zero);
         Assert.That(File.ReadAllText(log), Does.StartWith("0 Zip 1.0.0 is geïnstalleerd"));
         var exe = Path.Combine(thuis, ".local", "share", "Programs", "Zip", "Zip.exe");
-        Assert.That(new[] { "Zip.exe", "Zip.exe.config", "libwindows.so" }.All(f => File.Exists(Path.Combine(thuis, ".local", "share", "Programs", "Zip", f))));
+        Assert.That(new[] { "Zip.exe", "Zip.exe.config", "libwindows.so" }.All(f => File.Exists(Path.Combine(Path.GetDirectoryName(exe)!, f))));
         var register = Path.Combine(thuis, ".mono", "registry", "CurrentUser", "software");
         Assert.That(File.ReadAllText(Path.Combine(register, "classes", "*", "shell", "zip", "shell", "1hier", "command", "values.xml")), Does.Contain("--hier"));
         Assert.That(File.ReadAllText(Path.Combine(register, "microsoft", "windows", "currentversion", "uninstall", "zip", "values.xml")), Does.Contain("1.0.0"));
