@@ -107,9 +107,15 @@ static class Installatie
 
     static bool Draait(Process p)
     {
-        // Onder Mono is de hoofdmodule mono zelf; Zip.exe staat dan in de opdrachtregel.
+        // Onder Mono is de hoofdmodule mono zelf, net als bij dit proces; Zip.exe staat dan in de opdrachtregel.
+        // Een ander programma met Zip.exe als argument (timeout, xvfb-run) telt niet.
         var opdracht = $"/proc/{p.Id}/cmdline";
-        try { return string.Equals(p.MainModule?.FileName, Exe, StringComparison.OrdinalIgnoreCase) || File.Exists(opdracht) && File.ReadAllText(opdracht).Split('\0').Contains(Exe); }
+        try
+        {
+            var programma = p.MainModule?.FileName;
+            return string.Equals(programma, Exe, StringComparison.OrdinalIgnoreCase)
+                || programma == Process.GetCurrentProcess().MainModule?.FileName && File.Exists(opdracht) && File.ReadAllText(opdracht).Split('\0').Contains(Exe);
+        }
         catch { return false; }
     }
 

@@ -39,7 +39,7 @@ public class InstallatieTests
             Assert.That(zip.WaitForExit(1000));
         }
 
-        Assert.That(Hulp.Draai("mono", [exe, "--verwijderen", "/S"], ("HOME", thuis)).Code, Is.Zero);
+        Assert.That(Hulp.Draai("timeout", ["60", "mono", exe, "--verwijderen", "/S"], ("HOME", thuis)).Code, Is.Zero);
         Assert.That(File.Exists(exe), Is.False);
         Assert.That(Directory.GetFiles(thuis, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".url") || f.Contains(Path.Combine("shell", "zip"))), Is.Empty);
     }
