@@ -102,10 +102,11 @@ static class Installatie
     public static List<Process> RunningInstances()
     {
         var eigen = Process.GetCurrentProcess().Id;
-        return Process.GetProcesses().Where(p => p.Id != eigen && Draait(p)).ToList();
+        var programma = Process.GetCurrentProcess().MainModule?.FileName;
+        return Process.GetProcesses().Where(p => p.Id != eigen && Draait(p, programma)).ToList();
     }
 
-    static bool Draait(Process p)
+    static bool Draait(Process p, string? eigenProgramma)
     {
         // Onder Mono is de hoofdmodule mono zelf, net als bij dit proces; Zip.exe staat dan in de opdrachtregel.
         // Een ander programma met Zip.exe als argument (timeout, xvfb-run) telt niet.
@@ -114,7 +115,7 @@ static class Installatie
         {
             var programma = p.MainModule?.FileName;
             return string.Equals(programma, Exe, StringComparison.OrdinalIgnoreCase)
-                || programma == Process.GetCurrentProcess().MainModule?.FileName && File.Exists(opdracht) && File.ReadAllText(opdracht).Split('\0').Contains(Exe);
+                || programma == eigenProgramma && File.Exists(opdracht) && File.ReadAllText(opdracht).Split('\0').Contains(Exe);
         }
         catch { return false; }
     }
