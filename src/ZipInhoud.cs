@@ -82,6 +82,14 @@ sealed class ZipInhoud
         byte[] aanvulling = new byte[56];
         s.Position = overal;
         s.ReadExactly(aanvulling);
+        // With bytes prepended that position is unshifted; the 56-byte record then sits directly
+        // before the locator, where it is written.
+        if (BinaryPrimitives.ReadUInt32LittleEndian(aanvulling) is not 0x06064B50 && eind >= 76)
+        {
+          overal = eind - 76;
+          s.Position = overal;
+          s.ReadExactly(aanvulling);
+        }
         if (BinaryPrimitives.ReadUInt32LittleEndian(aanvulling) is not 0x06064B50) // het slot daarvan
           throw new InvalidDataException("Zip64-slot beschadigd.");
         // Offsets 32, 40 and 48 hold the 64-bit count, size and offset, and they replace the small

@@ -87,6 +87,15 @@ public class InpakkenTests
         Assert.That(Inpakken.Verwijderen(zip, ["Vakantie é/sub"]), Is.EqualTo(4));
         Assert.That(Archief.Open(zip, "geheim").Items.Any(i => i.Pad.StartsWith("Vakantie é/sub")), Is.False);
         Assert.That(Zeven("t", "-pgeheim", zip), Is.Zero);
+
+        // Een zip64 (65535 regels) met een zelfstarter ervoor.
+        var geheugen = new MemoryStream();
+        var schrijver = new ZipSchrijver(geheugen, null, Versleuteling.Aes256);
+        for (var i = 0; i < 0xFFFF; i++) schrijver.Map("m" + i, DateTime.Now);
+        schrijver.Sluit();
+        File.WriteAllBytes(zip, [.. new byte[1000], .. geheugen.ToArray()]);
+        Assert.That(Inpakken.Verwijderen(zip, ["m7"]), Is.EqualTo(1));
+        Assert.That(Zeven("t", zip), Is.Zero);
     }
 
     [Test]
