@@ -313,7 +313,7 @@ public sealed class Archief
         var in_ = new FileInfo(Bestand).Length;
         if (uit > 0)
             for (var i = 0; i < Items.Count; i++)
-                Items[i] = Items[i] with { Ingepakt = Items[i].Grootte * Math.Min(in_, uit) / uit };
+                Items[i] = Items[i] with { Ingepakt = (long)(Items[i].Grootte * (decimal)Math.Min(in_, uit) / uit) };
     }
 
     private void LeesEnkel()
