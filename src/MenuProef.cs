@@ -62,17 +62,19 @@ static class MenuProef
         // Collects the whole report; it is only written to disk at the end, so a crash inside the
         // try still leaves the earlier lines in it.
         var log = new StringBuilder();
+        nint[] pidls = [];
+        nint hMenu = 0;
         try
         {
             // pidl's voor elk pad
-            var pidls = paden.Select(p =>
+            pidls = new nint[paden.Length];
+            for (int i = 0; i < paden.Length; i++)
             {
-                // Each returned ID list is owned by this method and freed at the end; a failing
-                // path stops the whole run through Check.
-                Check(SHParseDisplayName(Path.GetFullPath(p), 0,
-                    out nint pidl, 0, out _), "pad " + p);
-                return pidl;
-            }).ToArray();
+                // Each returned ID list is owned by this method and freed at the end, also when a
+                // failing path stops the whole run through Check.
+                Check(SHParseDisplayName(Path.GetFullPath(paden[i]), 0,
+                    out pidls[i], 0, out _), "pad " + paden[i]);
+            }
 
             // IShellFolder bij de bovenliggende map, pidl's relatief eraan
             var guid = typeof(IShellFolder).GUID;
@@ -82,6 +84,8 @@ static class MenuProef
             Check(SHBindToParent(pidls[0], ref guid,
                 out nint mapPtr, out _), "map");
             var map = (IShellFolder)Marshal.GetObjectForIUnknown(mapPtr);
+            // The wrapper holds its own reference, so the raw pointer's is given back.
+            Marshal.Release(mapPtr);
 
             // ILFindLastID points inside the full ID lists, so these need no freeing of their own.
             var relatief = pidls.Select(p => ILFindLastID(p)).ToArray();
@@ -89,8 +93,9 @@ static class MenuProef
             Check(map.GetUIObjectOf(0, (uint)relatief.Length, relatief,
                 ref cmGuid, 0, out nint cmPtr), "menu");
             var contextMenu = (IContextMenu)Marshal.GetObjectForIUnknown(cmPtr);
+            Marshal.Release(cmPtr);
 
-            nint hMenu = CreatePopupMenu();
+            hMenu = CreatePopupMenu();
             // Command IDs are handed out from 1 up to 0x7FFF; the later invoke relies on this
             // first value of 1.
             Check(contextMenu.QueryContextMenu(hMenu, 0, 1, 0x7FFF, 0), "opvragen");
@@ -154,10 +159,13 @@ static class MenuProef
                     log.AppendLine($"uitgevoerd: {doe} (0x{hr:X8})");
                 }
             }
-            DestroyMenu(hMenu);
-            foreach (var pidl in pidls) Marshal.FreeCoTaskMem(pidl);
         }
         catch (Exception ex) { log.AppendLine("FOUT " + ex.Message); }
+        finally
+        {
+            if (hMenu != 0) DestroyMenu(hMenu);
+            foreach (var pidl in pidls) Marshal.FreeCoTaskMem(pidl);
+        }
         // The return value is always 0; success or failure can only be read from this file.
         File.WriteAllText(uitvoer, log.ToString());
         return 0;
