@@ -73,36 +73,36 @@ static class Program
             case "--hier": case "--map": case "--inpakken": case "--inpakken-als":
                 // The mode name is passed without its dashes, e.g. "inpakken-als". A null or empty
                 // result exits with 0 and does no work.
-                var dwangmand = Verzamelaar.Verzamel(modus.TrimStart('-'), paden);
-                if (dwangmand == null || dwangmand.Count == 0)
+                var verzameld = Verzamelaar.Verzamel(modus.TrimStart('-'), paden);
+                if (verzameld == null || verzameld.Count == 0)
                     return 0;
                 switch (modus)
                 {
-                    case "--hier": foreach (var pad in dwangmand.Where(Archief.IsArchief)) Werk.Hier(pad); break;
+                    case "--hier": foreach (var pad in verzameld.Where(Archief.IsArchief)) Werk.Hier(pad); break;
                     // Only archive paths are handled here. Each one is opened without an owner
                     // window and skipped when Openen returns null.
-                    case "--map": foreach (var pad in dwangmand.Where(Archief.IsArchief)) { var archief = Werk.Openen(null, pad); if (archief != null) Werk.NaarEigenMap(null, archief); } break;
-                    case "--inpakken": Werk.SnelInpakken(dwangmand); break;
-                    default: Werk.InpakkenMetVragen(dwangmand); break;
+                    case "--map": foreach (var pad in verzameld.Where(Archief.IsArchief)) { var archief = Werk.Openen(null, pad); if (archief != null) Werk.NaarEigenMap(null, archief); } break;
+                    case "--inpakken": Werk.SnelInpakken(verzameld); break;
+                    default: Werk.InpakkenMetVragen(verzameld); break;
                 }
                 return 0;
         }
-        var patient = new MainForm();
+        var venster = new MainForm();
         // Opening is deferred to Shown so the window exists first. One existing archive opens
         // directly. Otherwise, if every path exists as a file or folder, the branch below runs.
         if (paden.Length == 1 && File.Exists(paden[0]) && Archief.IsArchief(paden[0]))
-            patient.Shown += (_, _) => patient.Openen(paden[0], null);
+            venster.Shown += (_, _) => venster.Openen(paden[0], null);
         else if (paden.Length != 0 && paden.All(p => File.Exists(p) || Directory.Exists(p)))
-            patient.Shown += (_, _) =>
+            venster.Shown += (_, _) =>
             {
                 // A single existing non-archive file is still passed to Openen. Several paths, or
                 // any folder, go to the packing dialog.
                 if (paden.Length == 1 && File.Exists(paden[0]))
-                    patient.Openen(paden[0], null);
+                    venster.Openen(paden[0], null);
                 else
                     Werk.InpakkenMetVragen(paden);
             };
-        Application.Run(patient);
+        Application.Run(venster);
         return 0;
     }
 
@@ -124,9 +124,9 @@ static class Program
         // The password is checked before anything is written. A rejection prints its reason to
         // stderr and exits with 2.
         if (wachtwoord != null)
-            if (Inpakken.WachtwoordProbleem(wachtwoord) is { } patiënt)
+            if (Inpakken.WachtwoordProbleem(wachtwoord) is { } probleem)
             {
-                Console.Error.WriteLine(patiënt);
+                Console.Error.WriteLine(probleem);
                 return 2;
             }
         var uitkomst = Inpakken.Maak(paden, pad, Formaat.Zip, niveau, null, default, wachtwoord, versleuteling);
@@ -169,7 +169,7 @@ static class Program
         var soort = args.Length > 2 ? args[2] : null;
         // Any second argument that is not a listed dialog switch gives the main window, including
         // an archive path, "-" or no argument at all.
-        Form patiënt = soort switch
+        Form venster = soort switch
         {
             "--wachtwoord" => new WachtwoordDialoog("D:\\Downloads\\f\u000Coto's.rar", true),
             "--inpakken" => new InpakDialoog([Path.GetTempPath() + "Vakantie é"], Instellingen),
@@ -181,21 +181,21 @@ static class Program
         };
         // The second argument is opened as an archive unless it is "-". An optional folder and
         // selection index follow, and a non-numeric index makes int.Parse throw.
-        if (patiënt is MainForm patient && soort is { } archief && archief != "-")
+        if (venster is MainForm hoofdvenster && soort is { } archief && archief != "-")
         {
-            patient.Shown += (_, _) =>
+            hoofdvenster.Shown += (_, _) =>
             {
-                patient.Openen(archief, null);
+                hoofdvenster.Openen(archief, null);
                 if (args.Length > 3 && args[3] != "-")
-                    patient.GaNaarMap(args[3]);
+                    hoofdvenster.GaNaarMap(args[3]);
                 if (args.Length > 4)
-                    patient.SelecteerVoorProef(int.Parse(args[4]));
+                    hoofdvenster.SelecteerVoorProef(int.Parse(args[4]));
             };
         }
-        if (patiënt is Dialoog)
-            patiënt.Load += (_, _) => Theme.ApplyWindow(patiënt);
-        BuitenBeeld(patiënt, png);
-        Application.Run(patiënt);
+        if (venster is Dialoog)
+            venster.Load += (_, _) => Theme.ApplyWindow(venster);
+        BuitenBeeld(venster, png);
+        Application.Run(venster);
         return 0;
     }
 
@@ -232,8 +232,8 @@ static class Program
             using (var g = Graphics.FromImage(plaatje)) Teken(f, g, Point.Empty);
             plaatje.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             // The main window also writes its status text next to the image, as png + ".txt".
-            if (f is MainForm van)
-                File.WriteAllText(png + ".txt", van.StatusVoorProef);
+            if (f is MainForm hoofdvenster)
+                File.WriteAllText(png + ".txt", hoofdvenster.StatusVoorProef);
             f.Close();
         };
     }

@@ -54,11 +54,11 @@ static class Setup
         }
         // Interactive install. With "/plaatje=file" the window is rendered off screen and saved.
         // The window's ExitCode becomes the process result.
-        using var patiënt = new SetupForm(Updater.CurrentVersion);
+        using var venster = new SetupForm(Updater.CurrentVersion);
         if (args.FirstOrDefault(a => a.StartsWith("/plaatje=", StringComparison.OrdinalIgnoreCase))?.Substring(9) is { } png)
-            Program.BuitenBeeld(patiënt, png);
-        Application.Run(patiënt);
-        return patiënt.ExitCode;
+            Program.BuitenBeeld(venster, png);
+        Application.Run(venster);
+        return venster.ExitCode;
     }
 
     /// <summary>Installeert deze exe en geeft de uitkomst: 0 bij succes, 1 bij een fout, 2 als Zip nog draait.</summary>
@@ -77,7 +77,7 @@ static class Setup
             message = "Zip " + Updater.CurrentVersion + " is geïnstalleerd in " + Installatie.Dir;
             return 0;
         }
-        catch (Exception patiënt) { message = patiënt.Message; return 1; }
+        catch (Exception e) { message = e.Message; return 1; }
     }
 }
 
