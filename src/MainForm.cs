@@ -334,17 +334,17 @@ internal sealed class MainForm : Form
 			{
 				if (s > 0)
 				{
-					var schijding = new ToolStripLabel("\u203A") { Tag = "sub", Margin = new Padding(0, 0, 0, 2) };
-					_kruimels.Add(schijding);
-					_kop.Items.Insert(i++, schijding);
+					var scheiding = new ToolStripLabel("\u203A") { Tag = "sub", Margin = new Padding(0, 0, 0, 2) };
+					_kruimels.Add(scheiding);
+					_kop.Items.Insert(i++, scheiding);
 				}
 				var doel = stappen[s].Map;
 				// The last crumb, the current folder, is drawn bold.
-				ToolStripButton paneel = new(stappen[s].Naam) { Font = s == stappen.Count - 1 ? new Font(_kop.Font, FontStyle.Bold) : _kop.Font };
+				ToolStripButton kruimel = new(stappen[s].Naam) { Font = s == stappen.Count - 1 ? new Font(_kop.Font, FontStyle.Bold) : _kop.Font };
 				// doel is a fresh local in each iteration, so each crumb jumps to its own folder.
-				paneel.Click += (_, _) => { _map = doel; Toon(); };
-				_kruimels.Add(paneel);
-				_kop.Items.Insert(i++, paneel);
+				kruimel.Click += (_, _) => { _map = doel; Toon(); };
+				_kruimels.Add(kruimel);
+				_kop.Items.Insert(i++, kruimel);
 			}
 		}
 
@@ -481,9 +481,9 @@ internal sealed class MainForm : Form
 	{
 		// Werk.Openen returns null when opening fails or is cancelled, and the window then keeps
 		// what it had.
-		var b = Werk.Openen(this, pad, wachtwoord);
-		if (b == null) return;
-		_a = b;
+		var archief = Werk.Openen(this, pad, wachtwoord);
+		if (archief == null) return;
+		_a = archief;
 		_map = "";
 		// Clears any earlier "extracted to" link, since it belonged to the previous archive.
 		ToonLink("", null);
@@ -721,17 +721,17 @@ internal sealed class MainForm : Form
 	private void Ontvang(string[] paden)
 	{
 		// A single existing file with an archive extension is opened rather than added or packed.
-		var alsluitend = paden.Length == 1 && File.Exists(paden[0]) && Archief.IsArchief(paden[0]);
+		var eenArchief = paden.Length == 1 && File.Exists(paden[0]) && Archief.IsArchief(paden[0]);
 
 		if (_a == null)
 		{
-			if (alsluitend) Openen(paden[0]);
+			if (eenArchief) Openen(paden[0]);
 			else NieuwArchief(paden);
 			return;
 		}
 		if (!_a.Aanpasbaar)
 		{
-			if (alsluitend) Openen(paden[0]);
+			if (eenArchief) Openen(paden[0]);
 			else Werk.Melding(this, "Zip kan alleen zip-archieven aanpassen; dit is " + _a.Soort + ". Maak met Meer > Nieuw archief een zip.");
 			return;
 		}
@@ -818,8 +818,8 @@ internal sealed class MainForm : Form
 		var keuze = Gekozen();
 		if (_a == null) { e.Cancel = true; return; }
 
-		if (keuze.Count == 1 && _lijst.SelectedItems[0].Tag is Item it)
-			_menu.Items.Add(it.IsMap ? "Openen" : "Openen", null, (_, _) => Activeer()).Font = new Font(_menu.Font, FontStyle.Bold);
+		if (keuze.Count == 1 && _lijst.SelectedItems[0].Tag is Item)
+			_menu.Items.Add("Openen", null, (_, _) => Activeer()).Font = new Font(_menu.Font, FontStyle.Bold);
 
 		// Only the wording depends on the selection; UitpakkenNaar itself handles an empty
 		// selection.
@@ -903,8 +903,7 @@ internal sealed class MainForm : Form
 		if (!handmatig && (!Updater.RunningInstalled || DateTime.Now - ins.LaatsteUpdateCheck < TimeSpan.FromDays(1))) return;
 		try
 		{
-			var r = await Updater.CheckAsync();
-			_nieuw = r;
+			_nieuw = await Updater.CheckAsync();
 			// The check time is stored only after a successful check.
 			ins.LaatsteUpdateCheck = DateTime.Now;
 			ins.Bewaar();
@@ -962,7 +961,7 @@ internal sealed class MainForm : Form
 	}
 
 	/// <summary>Mappen eerst; daarna op de kolom waarop geklikt is, naar die ene om en om.</summary>
-	private sealed class Volgorde(int kolom, bool op) : IComparer<Item>
+	private sealed class Volgorde(int kolom, bool oplopend) : IComparer<Item>
 	{
 		/// <summary>
 		/// Folders come before files in both directions, because this test runs before the
@@ -985,7 +984,7 @@ internal sealed class MainForm : Form
 			if (c == 0) c = NatuurlijkeVolgorde(x.Naam, y.Naam);
 			// Descending order negates the whole result, including the name tie-break; an entry
 			// without a date sorts before dated entries when ascending.
-			return op ? c : -c;
+			return oplopend ? c : -c;
 		}
 	}
 }
