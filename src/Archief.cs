@@ -308,12 +308,12 @@ public sealed class Archief
 
         // Tar weet de hoeveelheid ingepakt niet per bestand – we verdelen die naar
         // verhouding van de grootte
-        var uit = Items.Sum(i => i.Grootte);
+        var uitgepakt = Items.Sum(i => i.Grootte);
         // The size on disk of the whole archive, headers and compression included.
-        var in_ = new FileInfo(Bestand).Length;
-        if (uit > 0)
+        var ingepakt = new FileInfo(Bestand).Length;
+        if (uitgepakt > 0)
             for (var i = 0; i < Items.Count; i++)
-                Items[i] = Items[i] with { Ingepakt = (long)(Items[i].Grootte * (decimal)Math.Min(in_, uit) / uit) };
+                Items[i] = Items[i] with { Ingepakt = (long)(Items[i].Grootte * (decimal)Math.Min(ingepakt, uitgepakt) / uitgepakt) };
     }
 
     private void LeesEnkel()
@@ -327,9 +327,9 @@ public sealed class Archief
         // full read.
         using (var s = OpenStroom())
         {
-            var doos = new byte[65536];
+            var buffer = new byte[65536];
             int m;
-            while ((m = s.Read(doos, 0, doos.Length)) > 0) n += m;
+            while ((m = s.Read(buffer, 0, buffer.Length)) > 0) n += m;
         }
 
         // The single item is named after the archive without its extension, e.g. "notes.txt.gz"
@@ -397,10 +397,10 @@ public sealed class Archief
         }
 
         // Bij dubbele paden telt de laatste
-        var nieuwSoort = Items.GroupBy(i => i.Pad, StringComparer.Ordinal).Select(g => g.Last()).ToList();
+        var uniek = Items.GroupBy(i => i.Pad, StringComparer.Ordinal).Select(g => g.Last()).ToList();
         Items.Clear();
         // Sorted case-insensitively, so "B.txt" lands between "a.txt" and "c.txt".
-        Items.AddRange(nieuwSoort.OrderBy(i => i.Pad, StringComparer.OrdinalIgnoreCase));
+        Items.AddRange(uniek.OrderBy(i => i.Pad, StringComparer.OrdinalIgnoreCase));
     }
 
     /// <summary>Maakt een pad eenvormig: schuine strepen, geen lege delen en geen ".".</summary>
@@ -529,14 +529,14 @@ public sealed class Archief
                         using var van = e.Open();
                         if (van != null)
                         {
-                            var doos = new byte[65536];
+                            var buffer = new byte[65536];
                             int n;
                             long sinds = 0;
-                            while ((n = van.Read(doos, 0, doos.Length)) > 0)
+                            while ((n = van.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 // Checked per 64 KiB block, so cancelling stops within one block.
                                 ct.ThrowIfCancellationRequested();
-                                uit.Write(doos, 0, n);
+                                uit.Write(buffer, 0, n);
                                 gedaan += n;
                                 if ((sinds += n) <= 1048576) continue;
                                 voortgang?.Report(new Voortgang(rel, gedaan, totaal, klaar));
@@ -575,7 +575,7 @@ public sealed class Archief
 
         // Set when extraction ended early, by a Stoppen answer or by cancelling, and passed on in
         // the Uitkomst.
-        bool alles = false;
+        bool gestopt = false;
 
         try
         {
@@ -588,7 +588,7 @@ public sealed class Archief
                     using (var tar = new TarReader(s))
                         while (tar.GetNextEntry(false) is { } e)
                         {
-                            if (!Verwerk(Stuk(e, null))) { alles = true; break; }
+                            if (!Verwerk(Stuk(e, null))) { gestopt = true; break; }
                         }
                     break;
 
@@ -597,20 +597,18 @@ public sealed class Archief
                     using (var rar = RarLezer.Open(Bestand, Wachtwoord, uitpakken: true))
                         while (rar.Volgende() is { } k)
                         {
-                            // A local copy for the Schrijf lambda to capture.
-                            RarLezer r = rar;
-                            // hier records whether Verwerk wrote the data; if it did not (not
-                            // chosen, folder, skipped, link), the data is skipped so the next
+                            // geschreven records whether Verwerk wrote the data; if it did not
+                            // (not chosen, folder, skipped, link), the data is skipped so the next
                             // header lines up.
-                            var hier = false;
+                            var geschreven = false;
                             var verder = Verwerk(Normaal(k.Pad) == "" ? null : new Onderdeel(
                                 Normaal(k.Pad), k.IsMap, k.Grootte, k.Tijd,
                                 k.Koppeling ? "(koppeling)" : null, () => null)
                             {
-                                Schrijf = s => { hier = true; r.Uitpakken(s); }
+                                Schrijf = s => { geschreven = true; rar.Uitpakken(s); }
                             });
-                            if (!hier) rar.Overslaan();
-                            if (!verder) { alles = true; break; }
+                            if (!geschreven) rar.Overslaan();
+                            if (!verder) { gestopt = true; break; }
                         }
                     break;
 
@@ -631,17 +629,17 @@ public sealed class Archief
                             using var reader = a.ExtractAllEntries();
                             while (reader.MoveToNextEntry())
                                 if (!Verwerk(Stuk(reader.Entry, reader.OpenEntryStream)))
-                                    { alles = true; break; }
+                                    { gestopt = true; break; }
                         }
                         else
                             foreach (var e in a.Entries)
                                 if (!Verwerk(Stuk(e, e.OpenEntryStream)))
-                                    { alles = true; break; }
+                                    { gestopt = true; break; }
                     }
                     break;
             }
         }
-        catch (OperationCanceledException) { alles = true; }
+        catch (OperationCanceledException) { gestopt = true; }
         catch (WachtwoordNodigException) { throw; }
         catch (Exception e) when (IsWachtwoordFout(e))
         {
@@ -655,7 +653,7 @@ public sealed class Archief
             try { if (Tijd.Year > 1980) Directory.SetLastWriteTime(Pad, Tijd); } catch { }
 
         // Folder times are set whether or not the extraction finished.
-        return new Uitkomst(klaar, overgeslagen, fouten, alles);
+        return new Uitkomst(klaar, overgeslagen, fouten, gestopt);
     }
 
     /// <summary>Weigert een pad dat buiten doel uitkomt.</summary>
@@ -700,9 +698,9 @@ public sealed class Archief
             if (x is SharpCompress.Common.CryptographicException ||
                 x is WachtwoordNodigException ||
                 x is System.Security.Cryptography.CryptographicException) return true;
-            var b = x.Message.ToLowerInvariant();
+            var bericht = x.Message.ToLowerInvariant();
             // A message mentioning "password" or "encrypted" also counts.
-            if (b.Contains("password") || b.Contains("encrypted")) return true;
+            if (bericht.Contains("password") || bericht.Contains("encrypted")) return true;
         }
         return false;
     }
