@@ -64,7 +64,7 @@ sealed class ZipInhoud
     long begin = BinaryPrimitives.ReadUInt32LittleEndian(eindkop[16..]);
     // This stays -1 without a zip64 locator, and later decides which record marks the end of the
     // directory.
-    long overal = -1;
+    long zip64Eind = -1;
     // Bij grote bestanden staan deze getallen niet in de inhoudsopgave zelf,
     // maar in een aanvulling: van de bestanden van méér dan vier gigabyte, dat
     // er steeds bij in kan komen.
@@ -78,16 +78,16 @@ sealed class ZipInhoud
       if (BinaryPrimitives.ReadUInt32LittleEndian(slot) is 0x07064B50) // de verwijzing daarnaar
       {
         // Offset 8 of the locator is the absolute position of the zip64 end record.
-        overal = (long)BinaryPrimitives.ReadUInt64LittleEndian(slot.AsSpan(8));
+        zip64Eind = (long)BinaryPrimitives.ReadUInt64LittleEndian(slot.AsSpan(8));
         byte[] aanvulling = new byte[56];
-        s.Position = overal;
+        s.Position = zip64Eind;
         s.ReadExactly(aanvulling);
         // With bytes prepended that position is unshifted; the 56-byte record then sits directly
         // before the locator, where it is written.
         if (BinaryPrimitives.ReadUInt32LittleEndian(aanvulling) is not 0x06064B50 && eind >= 76)
         {
-          overal = eind - 76;
-          s.Position = overal;
+          zip64Eind = eind - 76;
+          s.Position = zip64Eind;
           s.ReadExactly(aanvulling);
         }
         if (BinaryPrimitives.ReadUInt32LittleEndian(aanvulling) is not 0x06064B50) // het slot daarvan
@@ -102,7 +102,7 @@ sealed class ZipInhoud
     // De getallen in de inhoudsopgave gaan uit van het oorspronkelijke begin.
     // Staat er arkiefgegevens vóór (bij een zelfstarter, de archiefstart), dan
     // klopt dat niet meer, en verschuiven we alles met dat verschil mee.
-    long einddeel = overal >= 0 ? overal : eind;
+    long einddeel = zip64Eind >= 0 ? zip64Eind : eind;
     // These values become an array size and a seek position, so they are bounded by the stream
     // length first.
     if (grootte < 0 || grootte > lengte || begin < 0 || begin > lengte)
@@ -120,7 +120,7 @@ sealed class ZipInhoud
     byte[] tabel = new byte[grootte];
     s.Position = begin + inhoud._verschuiving;
     s.ReadExactly(tabel);
-    Encoding oudeCodeering = Encoding.GetEncoding(437);
+    Encoding oudeCodering = Encoding.GetEncoding(437);
     // This is the offset of the current record within the table buffer.
     int rij = 0;
     for (long i = 0; i < aantal; i++)
@@ -151,7 +151,7 @@ sealed class ZipInhoud
       regel.Naam = r.Slice(46, lengteNaam).ToArray();
       // Flag bit 11 (0x0800) marks the name as UTF-8; otherwise code page 437 is used.
       regel.Tekst = (regel.Vlaggen & 0x0800) is not 0 ? Encoding.UTF8.GetString(regel.Naam)
-        : oudeCodeering.GetString(regel.Naam);
+        : oudeCodering.GetString(regel.Naam);
       Span<byte> x = r.Slice(46 + lengteNaam, lengteX);
       // Every extra field except the zip64 one is collected here into Extra, where WachtwoordKlopt
       // later finds the AES field 0x9901.
@@ -247,9 +247,8 @@ sealed class ZipInhoud
   // ingepakte inhoud en een eventuele gegevensomschrijving.
   public (long Begin, long Einde) Bereik(Stream s, ZipRegel r)
   {
-    bool zip64Lokaal;
     // Ingepakt is the compressed size after any zip64 substitution in Lees.
-    long einde = DataBegin(s, r, out zip64Lokaal) + r.Ingepakt;
+    long einde = DataBegin(s, r, out bool zip64Lokaal) + r.Ingepakt;
     if ((r.Vlaggen & 8) != 0) // er volgt een gegevensomschrijving, met of zonder kop
     {
       byte[] oms = new byte[4];
@@ -274,7 +273,7 @@ sealed class ZipInhoud
     {
       // WinZip-AES: eerst de salt en de controlewaarde, daarna de versleutelde
       // inhoud, en tot slot een HMAC-SHA1 van tien bytes daarover.
-      int per = 3;
+      int sterkte = 3;
       Span<byte> extra = r.Extra;
       for (int j = 0; j + 4 <= extra.Length;)
       {
@@ -283,27 +282,27 @@ sealed class ZipInhoud
         // The field data is a 2-byte version and a 2-byte vendor id, followed by the strength byte
         // at data offset 4.
         if (kop is 0x9901 && len >= 5)
-          per = extra[j + 4 + 4];
+          sterkte = extra[j + 4 + 4];
         j += 4 + len;
       }
       // Strengths 1, 2 and 3 give 16, 24 and 32 key bytes. The salt is half of that: 8, 12 or 16
       // bytes.
-      int sleutelLengte = per switch { 1 => 16, 2 => 24, _ => 32 };
-      byte[] kandidaat = new byte[sleutelLengte / 2];
+      int sleutelLengte = sterkte switch { 1 => 16, 2 => 24, _ => 32 };
+      byte[] zout = new byte[sleutelLengte / 2];
       byte[] controle = new byte[2];
-      s.ReadExactly(kandidaat);
+      s.ReadExactly(zout);
       s.ReadExactly(controle);
-      ZipAes.Set zet = ZipAes.Sleutels(wachtwoord, kandidaat, sleutelLengte);
+      ZipAes.Set sleutels = ZipAes.Sleutels(wachtwoord, zout, sleutelLengte);
       // De controlewaarde van twee bytes volgt alleen uit PBKDF2; een fout
       // wachtwoord valt hier meestal al af, de echtheidscode vangt de rest.
-      if (!zet.Controle.AsSpan().SequenceEqual(controle))
+      if (!sleutels.Controle.AsSpan().SequenceEqual(controle))
         return false;
       // Ingepakt also counts the salt, the check value and the 10-byte code. For AES-256 with
       // Ingepakt 1000, 972 bytes of ciphertext remain.
-      long ingepakt = r.Ingepakt - kandidaat.Length - 2 - 10;
+      long ingepakt = r.Ingepakt - zout.Length - 2 - 10;
       if (ingepakt < 0)
         return false;
-      using IncrementalHash echtheid = IncrementalHash.CreateHMAC(HashAlgorithmName.SHA1, zet.Echtheid);
+      using IncrementalHash echtheid = IncrementalHash.CreateHMAC(HashAlgorithmName.SHA1, sleutels.Echtheid);
       // The HMAC covers the ciphertext, so nothing is decrypted; it is streamed in 64 KiB chunks.
       byte[] werk = new byte[65536];
       long nog = ingepakt;
@@ -326,13 +325,13 @@ sealed class ZipInhoud
     // The reader starts at the data position set above. The 12 header bytes are read through it
     // first, so the key state has advanced past them before any content.
     ZipCryptoLezer lezer = new(new BeperkteStroom(s, r.Ingepakt), ZipCrypto.Sleutels(wachtwoord));
-    byte[] kloon = new byte[12];
-    lezer.ReadExactly(kloon);
+    byte[] versleuteldeKop = new byte[12];
+    lezer.ReadExactly(versleuteldeKop);
     // De laatste byte van die kop is de hoogste byte van de CRC, of van de
     // tijd als er een gegevensomschrijving volgt (bit 3).
     byte verwacht = (r.Vlaggen & 0x08) is not 0 ? (byte)(r.Tijd >> 8) : (byte)(r.Crc >> 24);
     // A one-byte check lets about one wrong password in 256 through, which is why the CRC follows.
-    if (kloon[11] != verwacht)
+    if (versleuteldeKop[11] != verwacht)
       return false;
     // Alleen opgeslagen (0) en deflate (8) pakken we hier uit om de CRC te
     // controleren; bij andere methodes houden we het op de controlebyte.
@@ -347,10 +346,10 @@ sealed class ZipInhoud
         : new DeflateStream(lezer, CompressionMode.Decompress);
       // The CRC-32 of all the unpacked bytes must equal the entry's stored CRC.
       Crc32 hash = new();
-      byte[] tel = new byte[65536];
+      byte[] buffer = new byte[65536];
       int aantal;
-      while ((aantal = decomp.Read(tel, 0, tel.Length)) > 0)
-        hash.Append(tel.AsSpan(0, aantal));
+      while ((aantal = decomp.Read(buffer, 0, buffer.Length)) > 0)
+        hash.Append(buffer.AsSpan(0, aantal));
       return hash.GetCurrentHashAsUInt32() == r.Crc;
     }
     catch (InvalidDataException)
