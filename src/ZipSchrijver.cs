@@ -96,12 +96,12 @@ sealed class ZipSchrijver(Stream uit, string? wachtwoord, Versleuteling soort)
 			}
 			var begin = bron.Position;
 			var bepaal = new Crc32();
-			var puf = new byte[65536];
-			int aant;
-			while ((aant = bron.Read(puf)) > 0)
+			var buffer = new byte[65536];
+			int aantal;
+			while ((aantal = bron.Read(buffer)) > 0)
 			{
 				ct.ThrowIfCancellationRequested();
-				bepaal.Append(puf.AsSpan(0, aant));
+				bepaal.Append(buffer.AsSpan(0, aantal));
 			}
 			crcVooraf = bepaal.GetCurrentHashAsUInt32();
 			bron.Position = begin;
@@ -140,7 +140,7 @@ sealed class ZipSchrijver(Stream uit, string? wachtwoord, Versleuteling soort)
 		Voeg(regel);
 	}
 
-	unsafe void Schrijf(ZipRegel r, bool zip64, Stream bron, bool inpakken, CompressionLevel niveau, ushort methode,
+	void Schrijf(ZipRegel r, bool zip64, Stream bron, bool inpakken, CompressionLevel niveau, ushort methode,
 						bool aes, bool zc, bool ae2, uint crcVooraf, Action<int>? gelezen, CancellationToken ct)
 	{
 		// De checksum en de groottes staan in de lokale kop, maar zijn pas bekend na het schrijven: ze worden op het laatst ingevuld.
@@ -175,25 +175,25 @@ sealed class ZipSchrijver(Stream uit, string? wachtwoord, Versleuteling soort)
 		}
 		// The compressor sits on top of the encryptor, so data is compressed first and then
 		// encrypted.
-		Stream code = inpakken ? new DeflateStream(uitvoer, niveau, leaveOpen: true) : uitvoer;
+		Stream inpakker = inpakken ? new DeflateStream(uitvoer, niveau, leaveOpen: true) : uitvoer;
 		try
 		{
-			var puf = new byte[65536];
-			int aant;
-			while ((aant = bron.Read(puf)) > 0)
+			var buffer = new byte[65536];
+			int aantal;
+			while ((aantal = bron.Read(buffer)) > 0)
 			{
 				ct.ThrowIfCancellationRequested();
-				crcBerekenen.Append(puf.AsSpan(0, aant));
-				code.Write(puf, 0, aant);
-				grootte += aant;
-				gelezen?.Invoke(aant);
+				crcBerekenen.Append(buffer.AsSpan(0, aantal));
+				inpakker.Write(buffer, 0, aantal);
+				grootte += aantal;
+				gelezen?.Invoke(aantal);
 			}
 		}
 		finally
 		{
 			// Disposing the compressor writes out its last block before the sizes are measured;
 			// NietSluiten keeps _uit itself open.
-			code?.Dispose();
+			inpakker.Dispose();
 		}
 		if (aesSchrijver is not null)
 		{
@@ -260,20 +260,20 @@ sealed class ZipSchrijver(Stream uit, string? wachtwoord, Versleuteling soort)
 		var r = bronRegel.Kopie();
 		r.Lokaal = _uit.Position;
 		bronZip.Position = beginIngepakt;
-		var puf = new byte[65536];
+		var buffer = new byte[65536];
 		var over = eindIngepakt - beginIngepakt;
 		while (over > 0)
 		{
 			ct.ThrowIfCancellationRequested();
-			var aant = bronZip.Read(puf, 0, (int)Math.Min(puf.Length, over));
+			var aantal = bronZip.Read(buffer, 0, (int)Math.Min(buffer.Length, over));
 			// A read returning nothing before the range is exhausted means the source file ends
 			// early.
-			if (aant <= 0)
+			if (aantal <= 0)
 			{
 				throw new InvalidDataException("De zip is korter dan zijn inhoudsopgave zegt.");
 			}
-			_uit.Write(puf, 0, aant);
-			over -= aant;
+			_uit.Write(buffer, 0, aantal);
+			over -= aantal;
 		}
 		Voeg(r);
 	}
@@ -283,20 +283,20 @@ sealed class ZipSchrijver(Stream uit, string? wachtwoord, Versleuteling soort)
 	ZipRegel Nieuw(string naam, DateTime tijd)
 	{
 		// Alleen ASCII: de naam zonder vlag; anders in UTF-8 met bit 11.
-		var iso = naam.All(c => c < 128);
+		var ascii = naam.All(c => c < 128);
 		var (dosTijd, dosDatum) = DosTijd(tijd);
 		// Gemaakt 63 means version 6.3 with host 0 (MS-DOS) in the high byte.
 		var r = new ZipRegel
 		{
-			Naam = iso ? Encoding.ASCII.GetBytes(naam) : Encoding.UTF8.GetBytes(naam),
+			Naam = ascii ? Encoding.ASCII.GetBytes(naam) : Encoding.UTF8.GetBytes(naam),
 			Tekst = naam,
-			Vlaggen = (ushort)(iso ? 0 : 0x0800),
+			Vlaggen = (ushort)(ascii ? 0 : 0x0800),
 			Gemaakt = 63,
 			Tijd = dosTijd,
 			Datum = dosDatum,
 		};
 		// Met ZipCrypto komt de naam in de OEM-codetabel als die hem precies kan weergeven.
-		if (!iso && _wachtwoord is not null && _soort == Versleuteling.ZipCrypto)
+		if (!ascii && _wachtwoord is not null && _soort == Versleuteling.ZipCrypto)
 		{
 			var code = Oem();
 			byte[]? bytes;
