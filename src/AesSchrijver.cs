@@ -68,31 +68,30 @@ sealed class AesSchrijver : Stream
       // in one pass. Empty input writes and hashes nothing.
       if (_werk.Length < data.Length + 16)
         _werk = new byte[Math.Max(data.Length + 16, _werk.Length * 2)];
-      int i = 0; int sl;
+      int i = 0; int rest;
       // Eerst de rest van het vorige blok sleutelstroom opgebruiken.
       while (_gebruikt < 16 && i < data.Length) {
         _werk[i] = (byte)(data[i++] ^ _stroom[_gebruikt++]);}
-      if ((sl = data.Length - i) > 0) {
+      if ((rest = data.Length - i) > 0) {
         // The remaining bytes are rounded up to whole blocks; 40 bytes give 3 blocks, 48 bytes of
         // keystream.
-        int gr = (sl + 15) / 16; int eg = gr * 16;
-        if (_tellers.Length < eg)
-          _tellers = new byte[eg];
-        if (_sleutelstroom.Length < eg)
-          _sleutelstroom = new byte[eg];
-        for (int j = 0; j < gr; j++)
+        int blokken = (rest + 15) / 16; int lengte = blokken * 16;
+        if (_tellers.Length < lengte)
+          _tellers = new byte[lengte];
+        if (_sleutelstroom.Length < lengte)
+          _sleutelstroom = new byte[lengte];
+        for (int j = 0; j < blokken; j++)
           Volgende(_tellers.AsSpan(j * 16, 16));
-        byte[] werk = _tellers; byte[] sleutelstroom = _sleutelstroom;
         // Encrypting the counter blocks with ECB produces the CTR keystream, with one call for all
         // blocks.
-        using (var ecb = _aes.CreateEncryptor()) ecb.TransformBlock(werk, 0, eg, sleutelstroom, 0);
-        Xor(data[i..(i + sl)], sleutelstroom.AsSpan(0, sl), _werk.AsSpan(i, sl));
+        using (var ecb = _aes.CreateEncryptor()) ecb.TransformBlock(_tellers, 0, lengte, _sleutelstroom, 0);
+        Xor(data[i..(i + rest)], _sleutelstroom.AsSpan(0, rest), _werk.AsSpan(i, rest));
         // Het laatste blok sleutelstroom bewaren we voor de volgende aanroep.
-        sleutelstroom.AsSpan(eg - 16, 16).CopyTo(_stroom);
-        // With sl 40 and eg 48, 8 keystream bytes stay unused, so _gebruikt becomes 8 and the next
-        // Write starts at _stroom[8]. A multiple of 16 leaves 16, meaning nothing is left.
-        _gebruikt = 16 - (eg - sl);
-        i += sl;
+        _sleutelstroom.AsSpan(lengte - 16, 16).CopyTo(_stroom);
+        // With rest 40 and lengte 48, 8 keystream bytes stay unused, so _gebruikt becomes 8 and
+        // the next Write starts at _stroom[8]. A multiple of 16 leaves 16, meaning nothing is left.
+        _gebruikt = 16 - (lengte - rest);
+        i += rest;
       }
       // The MAC takes the ciphertext in the same order it is written out.
       _hmac.AppendData(_werk, 0, i);
@@ -104,8 +103,8 @@ sealed class AesSchrijver : Stream
   {
     // The vector width depends on the machine; any tail shorter than one vector is handled byte by
     // byte.
-    int i = 0, bg = Vector<byte>.Count;
-    for (; i + bg <= a.Length; i += bg)
+    int i = 0, breedte = Vector<byte>.Count;
+    for (; i + breedte <= a.Length; i += breedte)
     {
       var v = MemoryMarshal.Read<Vector<byte>>(a[i..]) ^ MemoryMarshal.Read<Vector<byte>>(b[i..]);
       MemoryMarshal.Write(uit[i..], ref v);
