@@ -28,10 +28,10 @@ internal static class Proef
     {
         var log = new List<string>();
         int fout = 0;
-        void L(string vs) => log.Add(vs);
+        void L(string regel) => log.Add(regel);
         // Every failure goes through Fout, so the counter decides the final verdict and the exit
         // code.
-        void Fout(string wa) { log.Add("FOUT " + wa); fout++; }
+        void Fout(string wat) { log.Add("FOUT " + wat); fout++; }
 
         // De bron, bovenmap met een niet-ASCII letter en spaties
         string bron = Path.Combine(map, "bron", "Vakantie é");
@@ -65,13 +65,13 @@ internal static class Proef
                     // Een fout wachtwoord moet herkend worden, bij het openen of bij het uitpakken
                     try
                     {
-                        var dap = Archief.Open(pad, "fout");
+                        var foutArchief = Archief.Open(pad, "fout");
                         // A wrong password counts as detected either by an exception with WasFout
                         // at open or extract, or by extraction reporting at least one error; it is
                         // extracted into its own "-fout" folder.
-                        var nooit = dap.Uitpakken(Path.Combine(uit, naam + "-fout"), null, "", _ => Keuze.Overschrijven);
-                        if (nooit.Fouten.Count == 0) Fout(naam + ": fout wachtwoord niet opgemerkt");
-                        else L($"{naam}: fout wachtwoord gaf {nooit.Fouten.Count} fouten (goed)");
+                        var foutUitkomst = foutArchief.Uitpakken(Path.Combine(uit, naam + "-fout"), null, "", _ => Keuze.Overschrijven);
+                        if (foutUitkomst.Fouten.Count == 0) Fout(naam + ": fout wachtwoord niet opgemerkt");
+                        else L($"{naam}: fout wachtwoord gaf {foutUitkomst.Fouten.Count} fouten (goed)");
                     }
                     catch (WachtwoordNodigException wfout) when (wfout.WasFout) { L(naam + ": fout wachtwoord herkend"); }
                     catch (Exception wx) { L($"{naam}: fout wachtwoord gaf {wx.GetType().Name}: {wx.Message}"); }
@@ -80,8 +80,8 @@ internal static class Proef
 
                 // Each archive gets its own folder named after the archive file, with the
                 // overwrite answer given for every conflict.
-                string dat = Path.Combine(uit, naam);
-                var uk = a.Uitpakken(dat, null, "", _ => Keuze.Overschrijven);
+                string doelmap = Path.Combine(uit, naam);
+                var uk = a.Uitpakken(doelmap, null, "", _ => Keuze.Overschrijven);
                 string beschrijving = $"{a.Soort}{(a.Solide ? " solide" : "")}{(versleuteld ? " wachtwoord" : "")}, {a.Items.Count(i => !i.IsMap)} bestanden, {uk.Bestanden} uitgepakt, {st.ElapsedMilliseconds} ms";
 
                 // Een bestand dat uit de map probeert te ontsnappen wordt geweigerd
@@ -91,7 +91,7 @@ internal static class Proef
                     // archive's folder; the test passes only if it is absent, the harmless entry
                     // exists and exactly one error was reported.
                     bool ontsnapt = File.Exists(Path.Combine(uit, "ontsnapt.txt"));
-                    bool netjes = File.Exists(Path.Combine(dat, "netjes.txt"));
+                    bool netjes = File.Exists(Path.Combine(doelmap, "netjes.txt"));
                     if (ontsnapt || !netjes || uk.Fouten.Count != 1) Fout($"{naam}: ontsnapt={ontsnapt} netjes={netjes} fouten={uk.Fouten.Count}");
                     else L($"{naam}: pad naar buiten geweigerd, de rest uitgepakt (goed)");
                     continue;
@@ -100,20 +100,20 @@ internal static class Proef
                 {
                     // A single gzipped file has no folder tree, so it is compared byte for byte
                     // with one source file instead of the whole tree.
-                    string f1 = Path.Combine(dat, "los.txt");
-                    if (!File.Exists(f1) || !File.ReadAllBytes(f1).SequenceEqual(File.ReadAllBytes(Path.Combine(bron, "klein é.txt")))) Fout(naam + ": " + string.Join(", ", Directory.GetFiles(dat)));
+                    string f1 = Path.Combine(doelmap, "los.txt");
+                    if (!File.Exists(f1) || !File.ReadAllBytes(f1).SequenceEqual(File.ReadAllBytes(Path.Combine(bron, "klein é.txt")))) Fout(naam + ": " + string.Join(", ", Directory.GetFiles(doelmap)));
                     else L(naam + ": " + beschrijving);
                     continue;
                 }
 
                 // The archive's contents must sit under one "Vakantie é" folder; if that folder is
                 // missing, Inhoud returns empty and every source file shows up as missing.
-                string verschil = Vergelijk(verwacht, Inhoud(Path.Combine(dat, "Vakantie é")));
+                string verschil = Vergelijk(verwacht, Inhoud(Path.Combine(doelmap, "Vakantie é")));
                 if (verschil != "" || uk.Fouten.Count > 0) Fout($"{naam}: {beschrijving}; {verschil} {string.Join(" | ", uk.Fouten)}");
                 else L(naam + ": " + beschrijving + ", gelijk aan de bron");
 
                 // De lege map
-                if (!Directory.Exists(Path.Combine(dat, "Vakantie é", "leeg")) && naam.EndsWith(".zip")) Fout(naam + ": lege map ontbreekt");
+                if (!Directory.Exists(Path.Combine(doelmap, "Vakantie é", "leeg")) && naam.EndsWith(".zip")) Fout(naam + ": lege map ontbreekt");
 
                 // Geen extra bovenmap
                 if (a.EnigeBovenmap() != "Vakantie é") Fout(naam + ": bovenmap " + a.EnigeBovenmap());
@@ -131,8 +131,8 @@ internal static class Proef
                     // Repeats the same partial extraction into the same folder, so it depends on
                     // the call above having written the file; with the skip-all answer it must
                     // count one skipped and zero extracted.
-                    var ok = a.Uitpakken(deel, ["Vakantie é/sub"], "Vakantie é", _ => Keuze.AllesOverslaan);
-                    if (ok.Overgeslagen != 1 || ok.Bestanden != 0) Fout($"overslaan: {ok.Overgeslagen}/{ok.Bestanden}");
+                    var overslaan = a.Uitpakken(deel, ["Vakantie é/sub"], "Vakantie é", _ => Keuze.AllesOverslaan);
+                    if (overslaan.Overgeslagen != 1 || overslaan.Bestanden != 0) Fout($"overslaan: {overslaan.Overgeslagen}/{overslaan.Bestanden}");
                     else L("bestaand bestand overgeslagen (goed)");
                 }
             }
@@ -154,8 +154,8 @@ internal static class Proef
             // "ontbreekt".
             Fout("deel ontbreekt: geen melding");
         }
-        catch (NietOndersteundException hw) when (hw.Message.Contains("ontbreekt")) { L("rar met versleutelde namen, deel ontbreekt: nette melding (goed)"); }
-        catch (Exception hdu) { Fout("deel ontbreekt: " + hdu.GetType().Name + ": " + hdu.Message); }
+        catch (NietOndersteundException e) when (e.Message.Contains("ontbreekt")) { L("rar met versleutelde namen, deel ontbreekt: nette melding (goed)"); }
+        catch (Exception x) { Fout("deel ontbreekt: " + x.GetType().Name + ": " + x.Message); }
 
         // Zelf inpakken, daarna dezelfde bron terug
         foreach (Formaat formaat in new[] { Formaat.Zip, Formaat.TarGz })
@@ -177,7 +177,7 @@ internal static class Proef
                 if (verschil != "" || !lege) Fout($"zelf {formaat}: {verschil} leeg={lege}");
                 else L($"zelf {formaat} gemaakt ({new FileInfo(arc).Length} bytes, {mk.Bestanden} bestanden, {sw.ElapsedMilliseconds} ms) en terug gelijk");
             }
-            catch (Exception fou) { Fout($"zelf {formaat}: {fou}"); }
+            catch (Exception x) { Fout($"zelf {formaat}: {x}"); }
         }
 
         // 7-Zip controleert de zip met AES
@@ -251,7 +251,7 @@ internal static class Proef
                 teken += tarExit == 0 && tarv == "" ? ", Windows (tar) opent hem" : $", Windows (tar) kan hem niet uitpakken ({tarExit})";
                 L($"{naam}: gemaakt ({new FileInfo(zip).Length} bytes), fout wachtwoord herkend, terug gelijk{teken}");
             }
-            catch (Exception fou) { Fout($"{naam}: {fou}"); }
+            catch (Exception x) { Fout($"{naam}: {x}"); }
         }
 
         // Een bestand erbij, en een map eruit, zonder het bestand stuk te maken
@@ -311,7 +311,7 @@ internal static class Proef
                 if (!subWeg) Fout(naam + ": verwijderen werkte niet");
                 else L($"{naam}: fout of geen wachtwoord geweigerd, toevoegen met wachtwoord en verwijderen goed ({weg} weg){zeg}");
             }
-            catch (Exception fou) { Fout($"{naam}: {fou}"); }
+            catch (Exception x) { Fout($"{naam}: {x}"); }
         }
 
         // Een zip boven de 4 GB, Zip64 en AES samen
@@ -347,7 +347,7 @@ internal static class Proef
                 if (!z7Goed || !zelf) Fout($"groot: 7-Zip={z7Goed} grootte={zelf}");
                 else L($"groot (Zip64, AES, {new FileInfo(z64).Length / 1048576} MB) in {tijd} ms, 7-Zip test goed");
             }
-            catch (Exception fou) { Fout("groot: " + fou); }
+            catch (Exception x) { Fout("groot: " + x); }
             finally { try { Directory.Delete(map64, true); File.Delete(Path.Combine(uit, "groot.zip")); } catch { } }
         }
 
@@ -365,7 +365,7 @@ internal static class Proef
             if (Archief.Open(zelfzip).Items.Any(i => i.Pad.StartsWith("Vakantie é/sub"))) Fout("verwijderen: sub staat er nog");
             else L($"toevoegen en verwijderen in zip: goed ({weg} weg)");
         }
-        catch (Exception fou) { Fout("toevoegen/verwijderen: " + fou); }
+        catch (Exception x) { Fout("toevoegen/verwijderen: " + x); }
 
         L(fout == 0 ? "ALLES GOED" : fout + " FOUTEN");
         File.WriteAllLines(uitvoer, log);
