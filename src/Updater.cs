@@ -133,11 +133,11 @@ public static class Updater
             throw new InvalidDataException("De gedownloade installer klopt niet (controlegetal wijkt af). Niets geïnstalleerd.");
         }
 
-        string? win = Handtekening.Probleem(pad);
-        if (win != null)
+        string? probleem = Handtekening.Probleem(pad);
+        if (probleem != null)
         {
             File.Delete(pad);
-            throw new InvalidDataException(win + " Niets geïnstalleerd.");
+            throw new InvalidDataException(probleem + " Niets geïnstalleerd.");
         }
 
         // Shell execute starts the installer as a separate process, and this method returns
