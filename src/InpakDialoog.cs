@@ -110,8 +110,8 @@ internal sealed class InpakDialoog : Dialoog
         CancelButton = Knoppen.Controls[0] as Button;
         ok.Click += (_, _) =>
         {
-            var risp = _naam.Text.Trim();
-            if (risp == "" || risp.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            var naam = _naam.Text.Trim();
+            if (naam == "" || naam.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             { MessageBox.Show(this, "Die naam kan niet als bestandsnaam.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             // Het wachtwoord nakijken voordat er ingepakt wordt.
             var ww = Wachtwoord;
@@ -124,12 +124,12 @@ internal sealed class InpakDialoog : Dialoog
                 if (fout != null)
                 {
                     MessageBox.Show(this, fout, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    ((Control)(_ww2.Enabled && _ww2.Text != ww && Inpakken.WachtwoordProbleem(ww) == null ? _ww2 : _ww)).Focus();
+                    (_ww2.Enabled && _ww2.Text != ww && Inpakken.WachtwoordProbleem(ww) == null ? _ww2 : _ww).Focus();
                     return;
                 }
             }
             // Adding the extension changes _naam, so Doel below already includes it.
-            if (!risp.EndsWith(Inpakken.Extensie(Formaat), StringComparison.OrdinalIgnoreCase)) _naam.Text = risp + Inpakken.Extensie(Formaat);
+            if (!naam.EndsWith(Inpakken.Extensie(Formaat), StringComparison.OrdinalIgnoreCase)) _naam.Text = naam + Inpakken.Extensie(Formaat);
             // The default button is No, so pressing Enter here keeps the existing file and leaves
             // the dialog open.
             if (File.Exists(Doel) && MessageBox.Show(this, $"{Path.GetFileName(Doel)} bestaat al. Vervangen?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;

@@ -63,8 +63,8 @@ internal sealed class VoortgangForm : Form
         // done after 4 s is 25 MB/s, so 400 MB left gives 16 s, while 150 s would show as 3 min.
         // Zero means no estimate and no text.
         var rest = sec > 2 && v.Klaar > 0 && v.Totaal > v.Klaar ? (v.Totaal - v.Klaar) / (v.Klaar / sec) : 0.0;
-        var restt = rest > 0 ? rest < 60 ? $", nog {Math.Ceiling(rest)} s" : $", nog {Math.Ceiling(rest / 60)} min" : "";
-        _tal.Text = $"{Maat.Bytes(v.Klaar)} van {Maat.Bytes(v.Totaal)}{restt}";
+        var restTekst = rest > 0 ? rest < 60 ? $", nog {Math.Ceiling(rest)} s" : $", nog {Math.Ceiling(rest / 60)} min" : "";
+        _tal.Text = $"{Maat.Bytes(v.Klaar)} van {Maat.Bytes(v.Totaal)}{restTekst}";
     }
 
     /// <summary>Voert <paramref name="werk"/> uit in een achtergrondthread en toont intussen een voortgangsvenster. Geeft het resultaat van het werk terug.</summary>
