@@ -31,9 +31,9 @@ static class Program
         {
             // Probleem returns null when there is no problem. That gives exit code 0 with a fixed
             // success line, and exit code 1 with the problem text otherwise.
-            string? h = Handtekening.Probleem(args[1]);
-            Console.WriteLine(h ?? "Ondertekend door Voorbeeld Software");
-            return h == null ? 0 : 1;
+            string? probleem = Handtekening.Probleem(args[1]);
+            Console.WriteLine(probleem ?? "Ondertekend door Voorbeeld Software");
+            return probleem == null ? 0 : 1;
         }
         if (args.Length >= 2 && args[0] == "--menuproef")       // [exe, map|-, [--doe, id, paden...]|paden...]
         {

@@ -32,13 +32,13 @@ sealed class ZipCrypto
   {
     // Het wachtwoord gaat in de OEM-codetabel, zoals de oude zipprogramma's
     // het deden; lukt dat niet, dan in Latin-1.
-    System.Text.Encoding toevoer;
+    System.Text.Encoding codering;
     // The result depends on the current culture. If looking up that code page throws, Latin-1 is
     // used instead.
-    try { toevoer = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage); }
-    catch { toevoer = System.Text.Encoding.Latin1; }
+    try { codering = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage); }
+    catch { codering = System.Text.Encoding.Latin1; }
     ZipCrypto z = new();
-    foreach (byte b in toevoer.GetBytes(wachtwoord))
+    foreach (byte b in codering.GetBytes(wachtwoord))
       z.Bij(b);
     return z;
   }
