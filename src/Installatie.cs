@@ -101,9 +101,9 @@ static class Installatie
     /// <summary>De andere processen die Exe draaien.</summary>
     public static List<Process> RunningInstances()
     {
-        var eigen = Process.GetCurrentProcess().Id;
-        var programma = Process.GetCurrentProcess().MainModule?.FileName;
-        return Process.GetProcesses().Where(p => p.Id != eigen && Draait(p, programma)).ToList();
+        using var zelf = Process.GetCurrentProcess();
+        var programma = zelf.MainModule?.FileName;
+        return Process.GetProcesses().Where(p => p.Id != zelf.Id && Draait(p, programma)).ToList();
     }
 
     static bool Draait(Process p, string? eigenProgramma)
